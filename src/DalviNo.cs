@@ -7,7 +7,6 @@ using System.Threading;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using IPA;
-using IPA.Config.Stores;
 using HarmonyLib;
 using BeatSaberMarkupLanguage.Attributes;
 using UnityEngine;
@@ -180,7 +179,7 @@ namespace DalviNo
             {
                 _running = false; // Healthcheck-Thread endet beim naechsten Poll
                 Active = false;
-                try { _harmony?.UnpatchSelf(); } catch {}
+                try { _harmony?.UnpatchAll(HarmonyId); } catch {}
                 Log?.Info("Beendet. Umgeschriebene Requests diese Session: " + RewriteCount);
             }
             catch (Exception e)
