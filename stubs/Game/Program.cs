@@ -78,6 +78,7 @@ internal static class Program
         else if (line == "quit")
         {
             foreach (var p in Plugins) Call<OnExitAttribute>(p);
+            Thread.Sleep(1000);  // Unity's shutdown: threads told to stop in OnExit end meanwhile
             return false;
         }
         else if (line != "")
