@@ -46,12 +46,10 @@ namespace BeatSaberMarkupLanguage.Settings
         // UIValue id -> bound text, in the view's order
         public readonly Dictionary<string, string> Texts = new Dictionary<string, string>();
         private readonly Dictionary<string, PropertyInfo> _values = new Dictionary<string, PropertyInfo>();
-        private readonly object _host;
 
         public SettingsMenu(string name, string view, object host)
         {
             Name = name;
-            _host = host;
             var props = host.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
             foreach (Match m in Regex.Matches(view, "~([\\w-]+)"))
             {
@@ -66,7 +64,7 @@ namespace BeatSaberMarkupLanguage.Settings
                 {
                     foreach (var kv in _values)
                         if (kv.Key == e.PropertyName || kv.Value.Name == e.PropertyName)
-                            Texts[kv.Key] = Convert.ToString(kv.Value.GetValue(_host));
+                            Texts[kv.Key] = Convert.ToString(kv.Value.GetValue(host));
                 };
         }
     }

@@ -8,8 +8,7 @@ namespace IPA
     [AttributeUsage(AttributeTargets.Class)]
     public class PluginAttribute : Attribute
     {
-        public RuntimeOptions RuntimeOptions { get; }
-        public PluginAttribute(RuntimeOptions runtimeOptions) { RuntimeOptions = runtimeOptions; }
+        public PluginAttribute(RuntimeOptions runtimeOptions) { }
     }
 
     [AttributeUsage(AttributeTargets.Constructor | AttributeTargets.Method)]

@@ -18,8 +18,7 @@ namespace UnityEngine
 
     public class GameObject : Object
     {
-        public string name;
-        public GameObject(string name) { this.name = name; }
+        public GameObject(string name) { }
 
         // Creates the component and calls its Awake, as Unity does.
         public T AddComponent<T>() where T : MonoBehaviour, new()
