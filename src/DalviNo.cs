@@ -576,9 +576,7 @@ namespace DalviNo
 
         private void Notify(PropertyChangedEventHandler pc, string current, ref string last, string propName, string id)
         {
-            // Reference comparison of strings is enough here because each property returns a
-            // freshly built string; equal text compares equal through string's == overload, so
-            // unchanged lines send no event.
+            // String == compares the text, so unchanged lines send no event.
             if (current == last) return;
             last = current;
             // Raised under both the C# property name and the UIValue id, so a binding keyed on
